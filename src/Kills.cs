@@ -63,7 +63,7 @@ namespace Wanted
 
         public static bool Done(ItemDrop.ItemData notice, Contract c)
         {
-            return c.Kind == Contract.Slay && Progress(notice) >= c.Count;
+            return c.Kind == Kind.Kill && Progress(notice) >= c.Count;
         }
 
         private static bool SameCreature(string target, string killed)
@@ -89,7 +89,7 @@ namespace Wanted
                 foreach (ItemDrop.ItemData notice in me.GetInventory().GetAllItems())
                 {
                     Contract c = NoticeItem.ContractOf(notice);
-                    if (c == null || c.Kind != Contract.Slay || !SameCreature(c.Target, prefab)) continue;
+                    if (c == null || c.Kind != Kind.Kill || !SameCreature(c.Target, prefab)) continue;
                     int n = Progress(notice);
                     // A completed notice takes no more kills and sends no more messages.
                     if (n >= c.Count) continue; // already complete

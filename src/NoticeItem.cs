@@ -31,7 +31,7 @@ namespace Wanted
             // The drop prefab points back at the clone itself, so a dropped notice spawns this
             // prefab and not the leather scraps it was copied from.
             Prefab.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = Prefab;
-            ItemReload.Replace(scene, db, Prefab);
+            ItemReload.Replace(scene, db, new[] { Prefab });
         }
 
         public static void Forget() { Prefab = null; _holder = null; }

@@ -121,7 +121,7 @@ public class Plugin : BaseUnityPlugin {
         NoticeHeading.SettingChanged += (_, _) => NoticeBoard.RedrawAll();
         // the contracts travel to clients along with the synced settings
         Synced.AddText("contracts", ContractData.OwnText, ContractData.Use);
-        _harmony = Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, Guid);
+        (_harmony = new Harmony(Guid)).PatchAll(typeof(Plugin).Assembly);
         // ZNetScene.instance is null at game start; it is set only when the plugin loads while
         // already in a world.
         Board.Register(ZNetScene.instance);
@@ -143,7 +143,7 @@ public class Plugin : BaseUnityPlugin {
     private void OnDestroy() {
         // Patches come off first so no patched code runs into objects this teardown forgets;
         // Synced is nulled last since Update reads it.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
         Commands.Unregister();
         Kills.Unregister();
         Board.Unload();

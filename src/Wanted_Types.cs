@@ -8,5 +8,5 @@ namespace Wanted
 
     internal enum Heading { None, Wanted, Runes }
 
-    internal enum Pin { Nail, Arrow, Knife }
+    internal enum Pin { Nail, Arrow, Knife, None }
 }
