@@ -10,7 +10,7 @@ namespace Wanted
 {
     internal static class Board
     {
-        public const string PrefabName = "vask_wanted_board";
+        public const string PrefabName = "melvorio_wanted_board";
         public const string PieceName = "$wanted_board";
         public const int Slots = 10;
 

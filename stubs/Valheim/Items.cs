@@ -84,7 +84,7 @@ public class ItemDrop : MonoBehaviour
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showAll = false) =>
-            Localization.instance.Localize(item.m_shared.m_description) + "\n$item_weight: " + (item.m_shared.m_weight * item.m_stack).ToString("0.0");
+            Localization.instance.Localize(item.m_shared.m_description + "\n$item_weight: " + (item.m_shared.m_weight * item.m_stack).ToString("0.0"));
 
         [Serializable]
         public class SharedData
