@@ -9,7 +9,7 @@ using Xunit;
 namespace Wanted.Tests;
 
 /// <summary>The game started as a user starts it, in a folder of its own, with what it prints kept.</summary>
-public sealed class Start : IDisposable
+internal sealed class Start : IDisposable
 {
     private readonly StringWriter _out = new();
     private readonly TextWriter _was = System.Console.Out;
@@ -36,6 +36,25 @@ public sealed class Start : IDisposable
     }
 
     public string Output => _out.ToString();
+
+    public Player Player => Game.Player;
+
+    /// <summary>A Wanted board built 4 m ahead, paid for as a user pays.</summary>
+    public NoticeBoard Board()
+    {
+        Type("give Wood 20", "give Resin 4", "give LeatherScraps 2", "build 0 4");
+        return NoticeBoard.Loaded.Single();
+    }
+
+    /// <summary>Notices up on the board, slot by slot, as its owner stores them.</summary>
+    public void Post(NoticeBoard board, params Contract[] notices)
+    {
+        board.GetComponent<ZNetView>().GetZDO().Set("Wanted.notices", string.Join(";", notices.Select(c => c?.Write() ?? "")));
+        Game.Frames(1f);
+    }
+
+    public static Contract Notice(Kind kind, string target, int count, string reward = "Coins:5") =>
+        new() { Kind = kind, Target = target, Count = count, Reward = reward, Id = Guid.NewGuid().ToString("N") };
 
     public string Config(string file) => File.ReadAllText(Path.Combine(Root, "config", file));
 
