@@ -217,8 +217,13 @@ internal static class ContractData
                 }
             }
         }
-        catch (Exception e) { Plugin.Log.LogWarning("The contracts file has a mistake (" + e.Message + "): using the built-in lists only"); }
-        // The file's lists replace the live ones whether parsing succeeded or not.
+        catch (Exception e)
+        {
+            Plugin.Log.LogWarning("The contracts file has a mistake (" + e.Message + "): using the built-in lists only");
+            // Removals already made are undone, so the built-in lists stand whole.
+            (entries, pay, removed, bonus) = (new List<Entry>(Defaults()), new List<PayEntry>(DefaultPay()), new HashSet<string>(), new List<BonusEntry>(DefaultBonus()));
+        }
+        // The file's lists, or after a mistake the built-in ones, replace the live ones.
         Entries = entries;
         Pay = pay;
         Removed = removed;
