@@ -33,6 +33,7 @@ reload                        the mod unloaded and a fresh copy of it loaded
 quit";
 
     private readonly List<PluginInfo> _plugins = new();
+    private readonly Dictionary<PluginInfo, string> _files = new();
     private World _world;
 
     public string Root { get; }
@@ -53,10 +54,32 @@ quit";
             Assembly assembly;
             try { assembly = Assembly.Load(AssemblyName.GetAssemblyName(file)); }
             catch (Exception) { continue; }
-            if (assembly.GetReferencedAssemblies().Any(r => r.Name == "BepInEx")) _plugins.AddRange(Chainloader.Load(assembly));
+            if (assembly.GetReferencedAssemblies().Any(r => r.Name == "BepInEx")) Load(assembly, file);
         }
         _world.Start();
         Frames(3f);
+    }
+
+    private void Load(Assembly assembly, string file)
+    {
+        foreach (PluginInfo plugin in Chainloader.Load(assembly))
+        {
+            _plugins.Add(plugin);
+            _files[plugin] = file;
+        }
+    }
+
+    // Each plugin but the game's own taken out of the world, and a fresh copy of its assembly loaded in its place.
+    private void Reload()
+    {
+        foreach (PluginInfo plugin in _plugins.Where(p => p.Instance != null && p.Instance.GetType().Assembly != typeof(Session).Assembly).ToList())
+        {
+            string file = _files[plugin];
+            Chainloader.Unload(plugin);
+            _plugins.Remove(plugin);
+            System.Console.WriteLine("Reloading " + plugin.Metadata.Name + " from " + Path.GetFileName(file));
+            Load(Assembly.Load(File.ReadAllBytes(file)), file);
+        }
     }
 
     public void Quit()
@@ -96,6 +119,7 @@ quit";
                 case "dawn": EnvMan.instance.SkipDays(Number(words, 1, 1)); break;
                 case "beat": ZoneSystem.instance.SetGlobalKey(words[1]); break;
                 case "language": Localization.instance.SetLanguage(words[1]); break;
+                case "reload": Reload(); break;
                 default:
                     if (!Game.ClaudeTools.Run(words)) System.Console.WriteLine("Unknown command: " + words[0] + " (help lists them)");
                     break;
