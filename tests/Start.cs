@@ -43,6 +43,7 @@ internal sealed class Start : IDisposable
     public NoticeBoard Board()
     {
         Type("give Wood 20", "give Resin 4", "give LeatherScraps 2", "build 0 4");
+        Xunit.Assert.True(NoticeBoard.Loaded.Count == 1, Output);
         return NoticeBoard.Loaded.Single();
     }
 

@@ -6,6 +6,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -78,8 +81,20 @@ quit";
             Chainloader.Unload(plugin);
             _plugins.Remove(plugin);
             System.Console.WriteLine("Reloading " + plugin.Metadata.Name + " from " + Path.GetFileName(file));
-            Load(Assembly.Load(File.ReadAllBytes(file)), file);
+            Load(Assembly.Load(Fresh(file)), file);
         }
+    }
+
+    // The assembly's bytes with a module id of their own, as a rebuilt copy has, so that nothing takes it for the old one.
+    private static byte[] Fresh(string file)
+    {
+        byte[] bytes = File.ReadAllBytes(file);
+        using var pe = new PEReader(new MemoryStream(bytes));
+        MetadataReader metadata = pe.GetMetadataReader();
+        int at = pe.PEHeaders.MetadataStartOffset + metadata.GetHeapMetadataOffset(HeapIndex.Guid)
+            + (MetadataTokens.GetHeapOffset(metadata.GetModuleDefinition().Mvid) - 1) * 16;
+        Guid.NewGuid().ToByteArray().CopyTo(bytes, at);
+        return bytes;
     }
 
     public void Quit()
