@@ -83,7 +83,7 @@ public class ToolTests
         JToken shown = Json(start.Type("wanted boards"))["boards"].Single();
         Assert.Equal(0f, (float)shown["plank"]["wobble"]);
         Assert.Equal(board.GetComponent<ZNetView>().GetZDO().GetString("Wanted.notices"), (string)shown["notices"]);
-        Assert.Contains("t0 TrophyDeer | Deer @3 x5 drops it 50 %", start.Type("wanted trophies"));
+        Assert.Contains("t0 TrophyDeer | Deer @3 x5 drops it 50 % | usual x2, each worth 6, notice for x2 pays 24", start.Type("wanted trophies"));
         Assert.Contains("t0 Flint | was x15 @1 = 15 | one takes 1.3, most x30 | now x15 @1.3 = 20 | Rock_3[Rock] 0.75", start.Type("wanted gathers"));
     }
 }
