@@ -30,7 +30,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -86,7 +85,7 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                 if (metadata == null) continue;
-                var info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                var info = new PluginInfo { Metadata = metadata };
                 PluginInfos[metadata.GUID] = info;
                 try { info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type); }
                 catch (Exception e) { Console.WriteLine("[Error  : BepInEx] Error loading [" + metadata.Name + "]: " + e); }
@@ -115,11 +114,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ": " + SourceName + "] " + data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

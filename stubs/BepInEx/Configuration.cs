@@ -88,6 +88,7 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
+
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, defaultValue, description)
         {
@@ -105,7 +106,7 @@ namespace BepInEx.Configuration
                 if (Equals(v, _value)) return;
                 _value = v;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.Changed(this);
+                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
 
@@ -123,7 +124,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -187,12 +187,6 @@ namespace BepInEx.Configuration
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             File.WriteAllText(ConfigFilePath, text.ToString());
-        }
-
-        internal void Changed(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, EventArgs.Empty);
-            if (SaveOnConfigSet) Save();
         }
     }
 }

@@ -62,8 +62,6 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Size(width, height); }
 
-        public bool isReadable => _readable;
-
         private Color[] Readable => _readable ? pixels : throw new ArgumentException("Texture '" + name + "' is not readable.");
 
         public Color[] GetPixels() => (Color[])Readable.Clone();
@@ -139,12 +137,11 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
         public Vector2 textureRectOffset => Vector2.zero;
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Bounds bounds => new(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            new() { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, name = texture.name };
     }
 
     public sealed class Shader : Object
@@ -278,8 +275,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component

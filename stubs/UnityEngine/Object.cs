@@ -32,8 +32,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value; }
 
-        public int GetInstanceID() => _id;
-
         public static implicit operator bool(Object o) => !IsNull(o);
 
         // A destroyed object compares equal to null, as in the engine.
@@ -170,10 +168,8 @@ namespace UnityEngine
                 }
                 Type type = value.GetType();
                 if (type.IsPrimitive || type.IsEnum) return value;
-                object made = type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) == null
-                    ? System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type)
-                    : Activator.CreateInstance(type, true);
-                if (type.IsValueType) made = value;
+                // A struct arrives as a box of its own; a class is made anew, its initializers run.
+                object made = type.IsValueType ? value : Activator.CreateInstance(type, true);
                 CopyFields(value, made, null);
                 return made;
             }
@@ -324,8 +320,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled = true;
-
-        public bool isActiveAndEnabled => enabled && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -372,10 +366,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-
-        public int childCount => Children.Count;
-
-        public Transform GetChild(int index) => Children[index];
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
@@ -428,13 +418,7 @@ namespace UnityEngine
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-
         public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -450,8 +434,6 @@ namespace UnityEngine
         }
 
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-
-        public void LookAt(Transform target) => LookAt(target.position);
     }
 
     /// <summary>The stand-in's own entries: the start runs the world a frame at a time, and ends it.</summary>
@@ -462,7 +444,6 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.frameCount++;
             foreach (MonoBehaviour m in GameObject.Live.ToList().SelectMany(g => g.Components.OfType<MonoBehaviour>().ToList()))
                 if (m.Updates) m.Run("Update");
         }
@@ -477,6 +458,5 @@ namespace UnityEngine
     public static class Time
     {
         public static float time, unscaledTime, deltaTime;
-        public static int frameCount;
     }
 }

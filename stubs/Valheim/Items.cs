@@ -130,10 +130,6 @@ public class Inventory
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
-    public int GetWidth() => m_width;
-
-    public int GetHeight() => m_height;
-
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     public bool HaveEmptySlot() => GetEmptySlots() > 0;

@@ -64,15 +64,10 @@ public class ZNetScene : MonoBehaviour
 
 public class ZDO
 {
-    private static uint _next;
     private readonly Dictionary<string, string> _strings = new();
     private readonly Dictionary<string, int> _ints = new();
     private int _prefab;
     private long _owner;
-
-    public ZDO() { m_uid = ++_next; }
-
-    public uint m_uid;
 
     public int GetPrefab() => _prefab;
     public void SetPrefab(int prefab) => _prefab = prefab;
@@ -111,8 +106,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == ZNet.GetUID();
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s);
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, (T)a[0], (U)a[1]);
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
@@ -143,7 +136,6 @@ public class ZRoutedRpc
 
     public ZRoutedRpc(bool server) { instance = this; }
 
-    public void Register(string name, Action<long> f) => m_functions.Add(name.GetStableHashCode(), (s, a) => f(s));
     public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), (s, a) => f(s, (T)a[0]));
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
