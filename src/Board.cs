@@ -74,6 +74,7 @@ namespace Wanted
         {
             Prefab = null;
             _table = null;
+            if (!ItemReload.KeepOnUnload && _holder != null) UnityEngine.Object.Destroy(_holder);
             _holder = null;
             Paper.Forget();
             _flatPlanks = null;

@@ -189,8 +189,9 @@ internal static class Discovery
                 // biomes still counts at the lowest of them.
                 if (wide > 5) continue; // spread over most of the world, it says nothing of a tier
                 // A spawn that waits on a boss key is never shallower than that boss's tier, even
-                // when its biome is a lower one.
-                Lower(creatureTier, s.m_prefab.name, Math.Max(TierOf(s.m_biome), KeyTier(s.m_requiredGlobalKey)));
+                // when its biome is a lower one; one in no listed biome keeps its -1.
+                var at = TierOf(s.m_biome);
+                Lower(creatureTier, s.m_prefab.name, at < 0 ? at : Math.Max(at, KeyTier(s.m_requiredGlobalKey)));
             }
         // What the curated list says of a creature counts too.
         foreach (var e in curated.Where(e => e.Kind == Kind.Kill)) Lower(creatureTier, e.Prefab, e.Tier);

@@ -319,9 +319,10 @@ namespace Wanted
         {
             try
             {
-                // An answer for another slot, or one arriving after the timeout reset, is ignored.
-                if (slot != _pendingSlot) return;
-                _pendingSlot = -1;
+                // An empty answer for another slot, or one arriving after the timeout reset, is
+                // ignored; a paper the owner already took off the board is still handed over.
+                if (slot == _pendingSlot) _pendingSlot = -1;
+                else if (Contract.Read(answer) == null) return;
                 var player = Player.m_localPlayer;
                 if (player == null) return;
                 var contract = Contract.Read(answer);

@@ -34,7 +34,8 @@ namespace Wanted
             ItemReload.Replace(scene, db, new[] { Prefab });
         }
 
-        public static void Forget() { Prefab = null; _holder = null; }
+        // While a world runs the old holder stays: notices already carried still point at its prefab.
+        public static void Forget() { if (!ItemReload.KeepOnUnload && _holder != null) UnityEngine.Object.Destroy(_holder); Prefab = null; _holder = null; }
 
         public static void MarkDone(ItemDrop.ItemData item, Contract c)
         {

@@ -400,7 +400,7 @@ internal static class PouchModel
             // the bag instead of lining up.
             float radius = point.x * (1f + _wobble * (0.6f * Mathf.Sin(2f * angle + _phase1 + point.y * 25f)
                 + 0.4f * Mathf.Sin(3f * angle + _phase2)));
-            float height = point.y + _tip * radius * Mathf.Sin(angle + _phase3) * Mathf.Clamp01(point.y / _height);
+            float height = point.y + _tip * radius * Mathf.Sin(angle + _phase3) * Mathf.Clamp01(1f + point.y / _height);
             return new Vector3(Mathf.Sin(angle) * radius + _lean.x * point.y, height, -Mathf.Cos(angle) * radius + _lean.y * point.y);
         }
     }

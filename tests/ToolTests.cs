@@ -22,7 +22,7 @@ public class ToolTests
             Assert.DoesNotContain(sample, s => s.Contains(" Boar "));
             Assert.Contains(ContractData.Entries, e => e.Kind == Kind.Kill && e.Prefab == "Skittermole" && e.Value == 5);
         }
-        using (var start = new Start(root => Contracts(root, "{ \"add\": [ { \"kind\": \"Kill\", \"tier\": \"x\", \"prefab\": \"Skittermole\" } ], \"remove\": [\"Boar\"] }")))
+        using (var start = new Start(root => Contracts(root, "{ \"add\": [ { \"kind\": \"Kill\", \"tier\": 0, \"prefab\": \"Skittermole\" }, { \"kind\": \"Gather\", \"tier\": \"x\", \"prefab\": \"Glowcap\" } ], \"remove\": [\"Boar\"] }")))
         {
             Assert.Contains("[Warning: Wanted] The contracts file has a mistake", start.Output);
             Assert.Contains(ContractData.Entries, e => e.Prefab == "Boar");
