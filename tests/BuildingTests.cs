@@ -8,7 +8,7 @@ namespace Wanted.Tests;
 public class BuildingTests
 {
     [Fact]
-    public void Job2_TheBoardIsOnTheHammerWithItsCostAndStationSettings()
+    public void TheBoardIsOnTheHammerWithItsCostAndStationSettings()
     {
         using var start = new Start();
         Assert.Contains("Wanted board (melvorio_wanted_board): Wood:20, Resin:4, LeatherScraps:2, at piece_workbench", start.Type("pieces"));
@@ -21,7 +21,7 @@ public class BuildingTests
     }
 
     [Fact]
-    public void Job3_TheBoardIsBuiltWithItsMaterialsAndNotTooCloseToAnother()
+    public void TheBoardIsBuiltWithItsMaterialsAndNotTooCloseToAnother()
     {
         using var start = new Start();
         start.Type("set Cost = Wood:5, Flint:2");

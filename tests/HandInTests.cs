@@ -15,7 +15,7 @@ public class HandInTests
     private static Inventory Box(NoticeBoard board) => board.GetComponent<Container>().GetInventory();
 
     [Fact]
-    public void Job8_KillsOfTheNoticesCreatureCountOnIt()
+    public void KillsOfTheNoticesCreatureCountOnIt()
     {
         using var start = new Start();
         start.Post(start.Board(), Start.Notice(Kind.Kill, "Neck", 2));
@@ -30,7 +30,7 @@ public class HandInTests
     }
 
     [Fact]
-    public void Job9_FinishedNoticesInTheClosedBoxArePaidAndTakeTheirGoods()
+    public void FinishedNoticesInTheClosedBoxArePaidAndTakeTheirGoods()
     {
         using var start = new Start();
         NoticeBoard board = start.Board();

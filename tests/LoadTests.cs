@@ -8,7 +8,7 @@ namespace Wanted.Tests;
 public class LoadTests
 {
     [Fact]
-    public void Job1_TheModLoadsAndWritesItsSettingsAndTemplate()
+    public void TheModLoadsAndWritesItsSettingsAndTemplate()
     {
         using var start = new Start();
         string said = start.Type("set Reward percent = 999");

@@ -9,7 +9,7 @@ namespace Wanted.Tests;
 public class NoticeTests
 {
     [Fact]
-    public void Job4_ANewBoardWaitsForDawnThenPostsNeverPastTheMost()
+    public void ANewBoardWaitsForDawnThenPostsNeverPastTheMost()
     {
         using var start = new Start();
         NoticeBoard board = start.Board();
@@ -23,7 +23,7 @@ public class NoticeTests
     }
 
     [Fact]
-    public void Job5_HoverShowsTheEmptyHintOrEachNotice()
+    public void HoverShowsTheEmptyHintOrEachNotice()
     {
         using var start = new Start();
         start.Board();
@@ -34,7 +34,7 @@ public class NoticeTests
     }
 
     [Fact]
-    public void Job6_TakingPutsTheNoticeInTheBagUpToTheCap()
+    public void TakingPutsTheNoticeInTheBagUpToTheCap()
     {
         using var start = new Start();
         NoticeBoard board = start.Board();
@@ -52,7 +52,7 @@ public class NoticeTests
     }
 
     [Fact]
-    public void Job7_TheNoticeShowsItsContractStatusAndSketch()
+    public void TheNoticeShowsItsContractStatusAndSketch()
     {
         using var start = new Start();
         start.Post(start.Board(), Start.Notice(Kind.Kill, "Neck", 4), Start.Notice(Kind.Gather, "Stone", 9));

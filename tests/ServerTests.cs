@@ -24,7 +24,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void Job12_TheServersSettingsAndContractsReachClientsWithoutBeingSaved()
+    public void TheServersSettingsAndContractsReachClientsWithoutBeingSaved()
     {
         using var start = new Start(root => File.WriteAllText(Path.Combine(root, "config", "melvorio.valheim.wanted.contracts.json"), "{ \"remove\": [\"Boar\"] }"));
         ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = 7 });
@@ -66,7 +66,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void Job13_EnglishShipsAndAPlayersFileOverridesItAfterTheLanguageChanges()
+    public void EnglishShipsAndAPlayersFileOverridesItAfterTheLanguageChanges()
     {
         using var start = new Start(root =>
         {
@@ -97,7 +97,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void Job16_AReloadedModKeepsItsBoardsAndHeldNoticesWorking()
+    public void AReloadedModKeepsItsBoardsAndHeldNoticesWorking()
     {
         using var start = new Start();
         NoticeBoard board = start.Board();

@@ -14,7 +14,7 @@ public class ToolTests
     private static JToken Json(string output) => JToken.Parse(output.Substring(output.IndexOf('{'), output.LastIndexOf('}') - output.IndexOf('{') + 1));
 
     [Fact]
-    public void Job10_TheContractsFileChangesWhatNoticesAskForAndAMistakeFallsBack()
+    public void TheContractsFileChangesWhatNoticesAskForAndAMistakeFallsBack()
     {
         using (var start = new Start(root => Contracts(root, "{ \"add\": [ { \"kind\": \"Kill\", \"tier\": 0, \"prefab\": \"Skittermole\", \"count\": 4, \"value\": 5 } ], \"remove\": [\"Boar\"] }")))
         {
@@ -31,7 +31,7 @@ public class ToolTests
     }
 
     [Fact]
-    public void Job11_DiscoveryFindsAnotherModsCreatureAndItemWithTierAndWorth()
+    public void DiscoveryFindsAnotherModsCreatureAndItemWithTierAndWorth()
     {
         using var start = new Start();
         JToken found = Json(start.Type("wanted found"));
@@ -41,7 +41,7 @@ public class ToolTests
     }
 
     [Fact]
-    public void Job14_TheLooksSettingsRedrawThePapersUp()
+    public void TheLooksSettingsRedrawThePapersUp()
     {
         using var start = new Start();
         NoticeBoard board = start.Board();
@@ -61,7 +61,7 @@ public class ToolTests
     }
 
     [Fact]
-    public void Job15_TheWantedCommandAnswersEachOfItsWords()
+    public void TheWantedCommandAnswersEachOfItsWords()
     {
         using var start = new Start();
         Assert.StartsWith("wanted boards [radius]", (string)Json(start.Type("wanted"))["usage"]);
