@@ -365,17 +365,17 @@ namespace Wanted
                 // The card's own collider, for its hover and click.
                 var box = slot.gameObject.AddComponent<BoxCollider>();
                 box.center = new Vector3(0f, 0f, -0.005f);
-                box.size = new Vector3(0.33f, 0.42f, 0.02f);
+                box.size = new Vector3(Paper.Width, Paper.Height, 0.02f);
                 slot.gameObject.AddComponent<NoticePaper>();
                 var paper = new GameObject("paper");
                 paper.transform.SetParent(slot, false);
-                paper.transform.localScale = new Vector3(0.33f, 0.42f, 1f);
+                paper.transform.localScale = new Vector3(Paper.Width, Paper.Height, 1f);
                 paper.AddComponent<MeshFilter>().sharedMesh = mesh;
                 // Slot 0 takes kind 2 and slot 2 takes kind 0; the rest take i modulo 4.
                 paper.AddComponent<MeshRenderer>().sharedMaterial = Paper.For((Kind)(i == 2 ? 0 : i == 0 ? 2 : i % 4), scene);
 
                 // The pin sits 0.045 in from the top edge of a 0.42 tall card.
-                var headAt = new Vector3(0f, 0.42f / 2f - 0.045f, 0f); // Top edge, in from it
+                var headAt = new Vector3(0f, Paper.Height / 2f - 0.045f, 0f); // Top edge, in from it
                 var nail = new GameObject("pin_nail");
                 nail.transform.SetParent(slot, false);
                 if (iron != null)

@@ -403,7 +403,7 @@ internal static class Commands
         var result = new System.Collections.Generic.List<object>();
         // Boards are told apart by their ZDO prefab hash rather than by object name, so every
         // networked instance of the board prefab is found however it is named in the scene.
-        int hash = StringExtensionMethods.GetStableHashCode("melvorio_wanted_board");
+        int hash = Board.PrefabName.GetStableHashCode();
         foreach (ZNetView view in UnityEngine.Object.FindObjectsByType<ZNetView>(
             UnityEngine.FindObjectsSortMode.None))
         {

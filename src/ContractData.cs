@@ -203,7 +203,7 @@ internal static class ContractData
                     int tier = (int?)add?["tier"] ?? 0;
                     // Entries without a prefab or with a tier outside 0 to 7 are skipped silently;
                     // there are eight stages, 7 being the last.
-                    if (prefab == "" || tier < 0 || tier >= 8) continue;
+                    if (prefab == "" || tier < 0 || tier >= Contracts.Tiers) continue;
                     // Rare and Refined are matched in any case, then stored in the same form the
                     // built-in R and F use: "rARE" becomes "Rare".
                     if (string.Equals(kind, "rare", StringComparison.OrdinalIgnoreCase) || string.Equals(kind, "refined", StringComparison.OrdinalIgnoreCase))

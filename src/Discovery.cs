@@ -201,7 +201,7 @@ internal static class Discovery
         var perHealth = new Dictionary<int, float>();
         // This runs in ascending order so that perHealth[t - 1] already exists when tier t has no
         // curated kill notice to take a median from. Tier 0 falls back to 0.08.
-        for (int t = 0; t < 8; t++)
+        for (int t = 0; t < Contracts.Tiers; t++)
             perHealth[t] = Median(curated.Where(e => e.Kind == Kind.Kill && e.Tier == t)
                 .Select(e => (e, character: scene.GetPrefab(e.Prefab)?.GetComponent<Character>()))
                 .Where(x => x.character != null && x.character.m_health > 0f)
@@ -370,7 +370,7 @@ internal static class Discovery
     static bool Gatherable(ItemDrop item)
     {
         // A notice item is kept out of gathering.
-        if (item == null || item.name == "melvorio_wanted_notice") return false; // a notice has nothing to gather
+        if (item == null || item.name == NoticeItem.PrefabName) return false; // a notice has nothing to gather
         var s = item.m_itemData.m_shared;
         // Anything with a trader's value is a valuable, not a gatherable.
         if (s.m_value > 0 || s.m_maxStackSize <= 1) return false;

@@ -118,7 +118,7 @@ namespace Wanted
 
         private void Show(bool force) // the papers are on the ZDO, so every client draws the same thing
         {
-            if (_pouch != null) _pouch.SetActive(!string.IsNullOrEmpty(_view.GetZDO().GetString("Wanted.pouch", "")));
+            if (_pouch != null) _pouch.SetActive(!string.IsNullOrEmpty(_view.GetZDO().GetString(HandIn.KeyPouch, "")));
             var raw = _view.GetZDO().GetString(KeyNotices, "");
             // Redraws only when the stored string changed since the last draw, unless forced; a
             // config change needs RedrawAll because the string stays the same.
@@ -265,12 +265,12 @@ namespace Wanted
 
         private void ClearPouch() // the pouch stays only while the box still holds one of the prefabs it names
         {
-            var word = _view.GetZDO().GetString("Wanted.pouch", "");
+            var word = _view.GetZDO().GetString(HandIn.KeyPouch, "");
             if (string.IsNullOrEmpty(word) || _box == null) return;
             var held = word.Split(',');
             // The pouch flag holds comma-separated prefab names and is cleared once the box holds
             // none of them.
-            if (!_box.GetInventory().GetAllItems().Any(i => i.m_dropPrefab != null && held.Contains(i.m_dropPrefab.name))) _view.GetZDO().Set("Wanted.pouch", "");
+            if (!_box.GetInventory().GetAllItems().Any(i => i.m_dropPrefab != null && held.Contains(i.m_dropPrefab.name))) _view.GetZDO().Set(HandIn.KeyPouch, "");
         }
 
         public void RequestTake(int slot)
@@ -380,10 +380,10 @@ namespace Wanted
             var board = GetComponentInParent<NoticeBoard>();
             // The empty hint shows only when no slot holds a readable contract.
             var why = board != null && board.Count() == 0 ? Translations.T("wanted_board_empty") : Translations.T("wanted_board_hint");
-            return Localization.instance.Localize("$wanted_board") + "\n<size=80%><color=#bdb7a9>" + why + "</color></size>";
+            return Localization.instance.Localize(Board.PieceName) + "\n<size=80%><color=#bdb7a9>" + why + "</color></size>";
         }
 
-        public string GetHoverName() => Localization.instance.Localize("$wanted_board");
+        public string GetHoverName() => Localization.instance.Localize(Board.PieceName);
         public float GetHoverOffset() => 0f;
         public bool Interact(Humanoid user, bool hold, bool alt) => false;
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;

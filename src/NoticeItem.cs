@@ -118,7 +118,7 @@ namespace Wanted
             UnityEngine.Object.DestroyImmediate(quad.GetComponent<Collider>());
             quad.name = "wanted_sheet";
             quad.transform.SetParent(go.transform, false);
-            quad.transform.localScale = new Vector3(0.33f, 0.004f, 0.42f);
+            quad.transform.localScale = new Vector3(Paper.Width, 0.004f, Paper.Height);
             quad.GetComponent<MeshRenderer>().sharedMaterial = face;
         }
 

@@ -258,7 +258,7 @@ internal static class Paper {
         Color[] px = new Color[w * h];
         // relative to the 120-pixel sheet, so a bigger texture frays and darkens its edges
         // in the same proportion
-        float scale = (float)w / 120f;
+        float scale = (float)w / W;
         for (int y = 0; y < h; y++) {
             for (int x = 0; x < w; x++) {
                 float u = (x + 0.5f) / w; // 0 to 1 left to right
@@ -307,7 +307,7 @@ internal static class Paper {
     /// </summary>
     private static float Coin(float u, float v, float seed) {
         // v is stretched by 152/120 so the ring is round on the 120 by 152 sheet, not oval.
-        float rx = u - 0.5f, ry = (v - 0.52f) * 152f / 120f;
+        float rx = u - 0.5f, ry = (v - 0.52f) * (float)H / W;
         float radius = Mathf.Sqrt(rx * rx + ry * ry);
         float wobble = (Mathf.PerlinNoise(u * 25f + seed, v * 25f) - 0.5f) * 0.03f;
         // A ring of half-width 0.06 at radius 0.27; dividing by 0.012 gives about a pixel of soft
@@ -337,7 +337,7 @@ internal static class Paper {
         }
 
         // the dot below, round on the page (y scaled to the sheet's proportions)
-        float ry = (v - 0.27f) * 152f / 120f;
+        float ry = (v - 0.27f) * (float)H / W;
         float radius = Mathf.Sqrt(withNeedle * withNeedle + ry * ry);
         return Mathf.Clamp01((0.075f + breaks - radius) / 0.012f);
     }

@@ -40,17 +40,14 @@ public class Plugin : BaseUnityPlugin {
         // binding all the entries saves the file once, at the end, not per entry
         Config.SaveOnConfigSet = false;
         BoardCost = Synced.Bind("1 - Building", "Cost", "Wood:20, Resin:4, LeatherScraps:2",
-            "What a Wanted board costs to build. Item prefab names and amounts, separated by commas, like "
-            + "FineWood:12, BronzeNails:30 (Claude Tools' `prefabs <text>` shows exact names). A cost with a "
-            + "mistake in it keeps the last good one.");
+            "What a Wanted board costs to build. " + Costs.Help);
         BoardStation = Synced.Bind("1 - Building", "Station", "piece_workbench",
-            "The crafting station that must be near to build it. The crafting station's prefab name "
-            + "(piece_workbench, forge, piece_stonecutter, piece_artisanstation, blackforge, piece_magetable), or none.");
+            "The crafting station that must be near to build it. " + Costs.StationHelp);
         // The limit of 10 matches the board's places; FirstDawnMost is kept under this at use, as
         // its description says.
         MaxNotices = Synced.Bind("2 - Notices", "Most notices on a board", 5,
-            "The most notices a board shows at once (it has places for " + 10.ToString() + ").",
-            new AcceptableValueRange<int>(1, 10));
+            "The most notices a board shows at once (it has places for " + NoticeBoard.Slots.ToString() + ").",
+            new AcceptableValueRange<int>(1, NoticeBoard.Slots));
         FirstDawnLeast = Synced.Bind("2 - Notices", "First dawn: fewest notices", 3,
             "A new board starts bare and gets its first notices at the next dawn: at least this many.",
             new AcceptableValueRange<int>(1, 10));
@@ -120,7 +117,7 @@ public class Plugin : BaseUnityPlugin {
         Illustrated.SettingChanged += (_, _) => NoticeBoard.RedrawAll();
         NoticeHeading.SettingChanged += (_, _) => NoticeBoard.RedrawAll();
         // the contracts travel to clients along with the synced settings
-        Synced.AddText("contracts", ContractData.OwnText, ContractData.Use);
+        Synced.AddText(ContractData.SyncKey, ContractData.OwnText, ContractData.Use);
         (_harmony = new Harmony(Guid)).PatchAll(typeof(Plugin).Assembly);
         // ZNetScene.instance is null at game start; it is set only when the plugin loads while
         // already in a world.
@@ -128,7 +125,7 @@ public class Plugin : BaseUnityPlugin {
         NoticeItem.Register(ZNetScene.instance, ObjectDB.instance);
         // loaded while in game: notices already made point at the new notice prefab
         if (ZNetScene.instance != null) {
-            ItemReload.Repoint(name => name == "melvorio_wanted_notice" ? NoticeItem.Prefab : null);
+            ItemReload.Repoint(name => name == NoticeItem.PrefabName ? NoticeItem.Prefab : null);
         }
 
         Log.LogInfo(Name + " " + Version + " loaded");

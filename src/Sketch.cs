@@ -378,7 +378,7 @@ namespace Wanted
             var pen = 2.6f * Mathf.Max(0.6f, scale);
             // This is the horizontal centre of the sheet (SW / 2) because of the swapped axes. Mid
             // is the vertical centre of the band, 48.64.
-            var cy = 120f;
+            var cy = SW / 2f;
             var mid = (YT + YB) / 2f;
 
             // The random stream is seeded from the seed and the count, so the same notice redraws

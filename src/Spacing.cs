@@ -49,7 +49,7 @@ namespace Wanted
         /// </summary>
         private static bool IsBoard(GameObject? go)
         {
-            return go != null && Utils.GetPrefabName(go) == "melvorio_wanted_board";
+            return go != null && Utils.GetPrefabName(go) == Board.PrefabName;
         }
 
         [HarmonyPatch(typeof(Player), "UpdatePlacementGhost")]
