@@ -318,8 +318,8 @@ internal static class Discovery
             var item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (item == null || known.Contains(prefab.name) || !Edible(item) || !maker.IsMade(prefab.name)) continue;
             var cooked = maker.Of(prefab.name);
-            if (cooked != null) found.Add(new Entry(Kind.Provisions, cooked.Value.Item1, prefab.name,
-                CountFor(curated, Kind.Provisions, cooked.Value.Item1, cooked.Value.Item2), Round(cooked.Value.Item2)));
+            if (cooked != null) found.Add(new Entry(Kind.Provisions, cooked.Value.tier, prefab.name,
+                CountFor(curated, Kind.Provisions, cooked.Value.tier, cooked.Value.value), Round(cooked.Value.value)));
         }
 
         var ammo = new List<PayEntry>();
@@ -337,7 +337,7 @@ internal static class Discovery
             {
                 var cost = maker.Of(item.name);
                 // Each arrow or bolt is worth at least 0.2, however cheap its ingredients are.
-                if (cost != null) ammo.Add(new PayEntry(cost.Value.Item1, item.name, Mathf.Max(0.2f, cost.Value.Item2)));
+                if (cost != null) ammo.Add(new PayEntry(cost.Value.tier, item.name, Mathf.Max(0.2f, cost.Value.value)));
             }
             else if (it.m_itemData.m_shared.m_value > 0 && item.name != "Coins" && kind != ItemDrop.ItemData.ItemType.Trophy)
                 valuables.Add(new PayEntry(ContractData.ValuableTiers.TryGetValue(item.name, out var tk) ? tk

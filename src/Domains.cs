@@ -226,24 +226,24 @@ namespace Wanted
         }
 
         /// <summary>From the given tier down, the first tier there are items for.</summary>
-        private static List<(int, string, float)> Nearest(IEnumerable<(int, string, float)> all, int tier)
+        private static List<(int Tier, string Prefab, float Value)> Nearest(IEnumerable<(int Tier, string Prefab, float Value)> all, int tier)
         {
-            var known = all.Where(a => Known(a.Item2)).ToList();
+            var known = all.Where(a => Known(a.Prefab)).ToList();
             // The walk goes down to tier 0. If nothing is known at any tier, an empty list comes
             // back and Pick returns null.
             for (int t = tier; t >= 0; t--)
             {
-                var here = known.Where(a => a.Item1 == t).ToList();
+                var here = known.Where(a => a.Tier == t).ToList();
                 if (here.Count > 0) return here;
             }
-            return new List<(int, string, float)>();
+            return new List<(int Tier, string Prefab, float Value)>();
         }
 
-        private static string Pick(Random rnd, List<(int, string, float)> from, float worth, int most)
+        private static string Pick(Random rnd, List<(int Tier, string Prefab, float Value)> from, float worth, int most)
         {
             if (from.Count == 0) return null;
             var pick = from[rnd.Next(from.Count)];
-            return Amount(pick.Item2, pick.Item3, worth, most);
+            return Amount(pick.Prefab, pick.Value, worth, most);
         }
 
         /// <summary>How many of an item a contract's worth buys at what it's worth, at most a stack.</summary>
