@@ -85,12 +85,12 @@ internal static class Commands
     private static System.Func<string[], System.Action<T>, System.Action<string>, System.Collections.IEnumerator>
         Wrap<T>(System.Reflection.MethodInfo parse)
     {
-        System.Func<string, T> toJson = (System.Func<string, T>)System.Delegate
+        System.Func<string, T> fromJson = (System.Func<string, T>)System.Delegate
             .CreateDelegate(typeof(System.Func<string, T>), parse);
         // Every result object is serialised to JSON first and then parsed into T, so whatever Run
         // hands to output must be something Newtonsoft.Json can serialise.
         return (args, output, error) => Run(args,
-            o => output(toJson(Newtonsoft.Json.JsonConvert.SerializeObject(o))), error);
+            o => output(fromJson(Newtonsoft.Json.JsonConvert.SerializeObject(o))), error);
     }
 
     // Removes this mod's commands from the tools plugin.
@@ -376,8 +376,8 @@ internal static class Commands
                 return null;
             }
 
-            Player me2 = Player.m_localPlayer;
-            if (me2 == null)
+            Player player = Player.m_localPlayer;
+            if (player == null)
             {
                 error("Not in a world.");
                 return null;
@@ -387,7 +387,7 @@ internal static class Commands
             float radius = args.Length > 2 && float.TryParse(args[2], out float r) ? r : 30f;
             output(new System.Collections.Generic.Dictionary<string, object>
             {
-                ["boards"] = Boards(me2.transform.position, radius),
+                ["boards"] = Boards(player.transform.position, radius),
             });
         }
         catch (System.Exception ex)

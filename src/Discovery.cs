@@ -161,13 +161,13 @@ internal static class Discovery
 
         var found = new List<Entry>();
         var foundPay = new List<PayEntry>();
-        var tier = new Dictionary<string, (int tier, float value)>();
+        var priced = new Dictionary<string, (int tier, float value)>();
         // Kill entries are left out here, so a creature prefab gets no item worth from its kill
         // notice.
         foreach (var e in curated.Where(e => e.Kind != Kind.Kill))
-            if (!tier.ContainsKey(e.Prefab)) tier[e.Prefab] = (e.Tier, e.Value);
+            if (!priced.ContainsKey(e.Prefab)) priced[e.Prefab] = (e.Tier, e.Value);
         foreach (var p in pays)
-            if (!tier.ContainsKey(p.Prefab)) tier[p.Prefab] = (p.Tier, p.Value);
+            if (!priced.ContainsKey(p.Prefab)) priced[p.Prefab] = (p.Tier, p.Value);
 
         // A creature's tier is the lowest it spawns at, in the world's spawn lists and those of every spawn
         // system running, held back by the boss it waits for.
@@ -269,18 +269,18 @@ internal static class Discovery
         // at what the curated rewards of that tier pay.
         foreach (var kv in smelted)
         {
-            var hasOut = tier.TryGetValue(kv.Key, out var outWorth);
-            var hasIn = tier.TryGetValue(kv.Value, out var inWorth);
+            var hasOut = priced.TryGetValue(kv.Key, out var outWorth);
+            var hasIn = priced.TryGetValue(kv.Value, out var inWorth);
             // Only one side of a smelt being known copies its tier and worth across. When both are
             // known, each keeps its own.
-            if (hasOut && !hasIn) tier[kv.Value] = outWorth;
-            else if (hasIn && !hasOut) tier[kv.Key] = inWorth;
+            if (hasOut && !hasIn) priced[kv.Value] = outWorth;
+            else if (hasIn && !hasOut) priced[kv.Key] = inWorth;
             else if (!hasOut && itemTier.TryGetValue(kv.Value, out var t))
             {
                 // When no curated reward exists at this tier, the median over all rewards is used,
                 // and 10 when there are none at all.
                 var value = Median(pays.Where(p => p.Tier == t).Select(p => p.Value), Median(pays.Select(p => p.Value), 10f));
-                tier[kv.Key] = tier[kv.Value] = (t, value);
+                priced[kv.Key] = priced[kv.Value] = (t, value);
             }
         }
 
@@ -294,11 +294,11 @@ internal static class Discovery
         {
             var prefab = scene.GetPrefab(kv.Key);
             var item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            if (!tier.ContainsKey(kv.Key) && Gatherable(item)) tier[kv.Key] = (kv.Value, GatherValue(kv.Value));
+            if (!priced.ContainsKey(kv.Key) && Gatherable(item)) priced[kv.Key] = (kv.Value, GatherValue(kv.Value));
         }
         foreach (var kv in itemTier)
         {
-            if (known.Contains(kv.Key) || !tier.TryGetValue(kv.Key, out var worth)) continue;
+            if (known.Contains(kv.Key) || !priced.TryGetValue(kv.Key, out var worth)) continue;
             if (Gatherable(scene.GetPrefab(kv.Key)?.GetComponent<ItemDrop>()))
                 found.Add(new Entry(Kind.Gather, worth.tier, kv.Key, CountFor(curated, Kind.Gather, worth.tier, worth.value), Round(worth.value)));
         }
@@ -306,13 +306,13 @@ internal static class Discovery
         // What smelters make can be paid out.
         foreach (var kv in smelted)
         {
-            if (known.Contains(kv.Key) || !tier.TryGetValue(kv.Key, out var worth)) continue;
+            if (known.Contains(kv.Key) || !priced.TryGetValue(kv.Key, out var worth)) continue;
             if (scene.GetPrefab(kv.Key)?.GetComponent<ItemDrop>() != null)
                 foundPay.Add(new PayEntry(worth.tier, kv.Key, Round(worth.value)));
         }
 
         // Food someone makes can be asked for.
-        var maker = new Maker(scene, db, tier);
+        var maker = new Maker(scene, db, priced);
         foreach (var prefab in db.m_items)
         {
             var item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;

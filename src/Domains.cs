@@ -117,11 +117,11 @@ namespace Wanted
         {
             // The setting is clamped to 1 to 100, so the walk down always has some chance of
             // stopping at each land.
-            double key = Mathf.Clamp(Plugin.NewestLandShare.Value, 1f, 100f) / 100d;
+            double share = Mathf.Clamp(Plugin.NewestLandShare.Value, 1f, 100f) / 100d;
             // Each land from the newest down is taken with the share, and land 0 takes whatever is
             // left. At a share of 60, the newest comes up 60% of the time, the one below it 24%,
             // and so on. At 100 the newest is always taken.
-            for (int t = newest; t > 0; t--) if (rnd.NextDouble() < key) return t;
+            for (int t = newest; t > 0; t--) if (rnd.NextDouble() < share) return t;
             return 0;
         }
 
@@ -183,9 +183,9 @@ namespace Wanted
             {
                 // The idol's level is any up to the higher of the contract's and the world's tier, at most 7.
                 int idol = rnd.Next(0, Math.Max(tier, WorldTier()) + 1);
-                var iName = $"Upgrader{Math.Min(idol, 7)}{(rnd.Next(2) == 0 ? "Weapon" : "Armor")}";
+                var idolName = $"Upgrader{Math.Min(idol, 7)}{(rnd.Next(2) == 0 ? "Weapon" : "Armor")}";
                 // An idol whose prefab the game lacks is dropped silently rather than offered.
-                if (Known(iName)) parts.Add(iName + ":1");
+                if (Known(idolName)) parts.Add(idolName + ":1");
             }
             return string.Join(",", parts);
         }
@@ -319,7 +319,7 @@ namespace Wanted
             // Only problems added from here on decide the result, so a caller may pass a list that
             // already holds entries.
             int asked = problems.Count;
-            var out_ = new List<Piece.Requirement>();
+            var requirements = new List<Piece.Requirement>();
             foreach (var line in (text ?? "").Split(new[] { ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries))
             {
                 var bit = line.Trim();
@@ -339,15 +339,15 @@ namespace Wanted
                 var item = FindItem(parts[0]);
                 if (item == null) { problems.Add("no item called \"" + parts[0] + "\""); continue; }
                 // The same item twice is refused rather than merged.
-                if (out_.Any(r => r.m_resItem == item)) { problems.Add(parts[0] + " is listed twice"); continue; }
-                out_.Add(new Piece.Requirement { m_resItem = item, m_amount = amount, m_amountPerLevel = perLevel, m_recover = recover });
+                if (requirements.Any(r => r.m_resItem == item)) { problems.Add(parts[0] + " is listed twice"); continue; }
+                requirements.Add(new Piece.Requirement { m_resItem = item, m_amount = amount, m_amountPerLevel = perLevel, m_recover = recover });
             }
             // An empty cost is reported as a problem, so the caller keeps the old cost instead of
             // making the thing free.
-            if (out_.Count == 0 && problems.Count == asked) problems.Add("it's empty (nothing would be free: write at least one item)");
+            if (requirements.Count == 0 && problems.Count == asked) problems.Add("it's empty (nothing would be free: write at least one item)");
             // Any single problem rejects the whole string. The good lines are not applied on their
             // own.
-            return problems.Count == asked ? out_.ToArray() : null;
+            return problems.Count == asked ? requirements.ToArray() : null;
         }
 
         private static bool Whole(string text, out int value) =>

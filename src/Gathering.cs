@@ -71,11 +71,11 @@ internal static class Gathering
             {
                 // A creature only counts as a way if the entry list has a kill notice for it.
                 // Otherwise it is passed over.
-                var gold = all.FirstOrDefault(k => k.Kind == Kind.Kill && k.Prefab == s.Prefab);
-                if (gold == null) { continue; }
+                var kill = all.FirstOrDefault(k => k.Kind == Kind.Kill && k.Prefab == s.Prefab);
+                if (kill == null) { continue; }
                 // For example, a kill notice worth 10 for 3 kills gives spent 5 and 6 chores.
-                spent = gold.Value * KillShare;
-                chores = 2 * gold.Count;
+                spent = kill.Value * KillShare;
+                chores = 2 * kill.Count;
             }
             else
             {
@@ -84,10 +84,10 @@ internal static class Gathering
             }
             // This is the cost per item. For example, Chore(2) = 2 with Each 4 gives 0.5. Each is
             // always above zero because of the filter when sources are built.
-            var was = spent / s.Each;
-            if (was < cost)
+            var perItem = spent / s.Each;
+            if (perItem < cost)
             {
-                cost = was;
+                cost = perItem;
                 // The yield is counted in whole items, rounded down. For example, 15 chores at 2.5
                 // each give 37.
                 most = Mathf.FloorToInt(chores * s.Each);
@@ -186,15 +186,15 @@ internal static class Gathering
     {
         if (t?.m_drops == null || t.m_drops.Count == 0) { return; }
         // This is the expected number of rolls. For example, min 1, max 3 and chance 0.5 give 1.
-        var chance = (t.m_dropMin + t.m_dropMax) / 2f * Mathf.Clamp01(t.m_dropChance);
+        var rolls = (t.m_dropMin + t.m_dropMax) / 2f * Mathf.Clamp01(t.m_dropChance);
         var weight = t.m_drops.Sum(d => d.m_weight);
         foreach (var d in t.m_drops)
         {
             if (d.m_item == null) { continue; }
             // With one-of-each, an item's share is capped at 1. Otherwise it follows its weight,
             // and all zero weights split evenly.
-            var idx = t.m_oneOfEach ? Mathf.Min(1f, chance / t.m_drops.Count) : chance * (weight > 0 ? d.m_weight / weight : 1f / t.m_drops.Count);
-            Add(into, d.m_item.name, idx * (d.m_stackMin + d.m_stackMax) / 2f);
+            var share = t.m_oneOfEach ? Mathf.Min(1f, rolls / t.m_drops.Count) : rolls * (weight > 0 ? d.m_weight / weight : 1f / t.m_drops.Count);
+            Add(into, d.m_item.name, share * (d.m_stackMin + d.m_stackMax) / 2f);
         }
     }
 

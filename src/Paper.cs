@@ -323,7 +323,7 @@ internal static class Paper {
     /// </summary>
     private static float Mark(float u, float v, float seed) {
         float jitter = (Mathf.PerlinNoise(v * 8f + seed, seed) - 0.5f) * 0.05f;
-        float withNeedle = Mathf.Abs(u - 0.5f - jitter);
+        float fromMiddle = Mathf.Abs(u - 0.5f - jitter);
         // ragged edges for both parts
         float breaks = (Mathf.PerlinNoise(u * 25f + seed, v * 25f) - 0.5f) * 0.03f;
         // the stroke: wider toward the top, faded at both ends
@@ -333,12 +333,12 @@ internal static class Paper {
             float t = Mathf.InverseLerp(0.4f, 0.84f, v);
             float half = Mathf.Lerp(0.025f, 0.1f, t) + breaks;
             float fray = Mathf.Min(v - 0.4f, 0.84f - v) / 0.03f;
-            return Mathf.Clamp01((half - withNeedle) / 0.012f) * Mathf.Clamp01(fray);
+            return Mathf.Clamp01((half - fromMiddle) / 0.012f) * Mathf.Clamp01(fray);
         }
 
         // the dot below, round on the page (y scaled to the sheet's proportions)
         float ry = (v - 0.27f) * (float)H / W;
-        float radius = Mathf.Sqrt(withNeedle * withNeedle + ry * ry);
+        float radius = Mathf.Sqrt(fromMiddle * fromMiddle + ry * ry);
         return Mathf.Clamp01((0.075f + breaks - radius) / 0.012f);
     }
 

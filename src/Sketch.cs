@@ -302,17 +302,17 @@ namespace Wanted
 
                     // Hatching over the dark parts, denser and crossed the darker it is.
                     float stroke = vis > 0.5f ? Mathf.Clamp01(1f - luma[i] / Mathf.Max(vis, 0.01f)) : 0f;
-                    float test = 0f;
+                    float hatch = 0f;
                     // Each band overrides the one before it. The first two run along x + y, and
                     // the darkest band crosses them along x − y.
-                    if (stroke > 0.4f && Mod(x + y, 9) < 1) test = 0.45f;
-                    if (stroke > 0.62f && Mod(x + y, 6) < 2) test = 0.70f;
-                    if (stroke > 0.80f && Mod(x - y, 6) < 2) test = 0.85f;
+                    if (stroke > 0.4f && Mod(x + y, 9) < 1) hatch = 0.45f;
+                    if (stroke > 0.62f && Mod(x + y, 6) < 2) hatch = 0.70f;
+                    if (stroke > 0.80f && Mod(x - y, 6) < 2) hatch = 0.85f;
 
                     // A faint fill, so the figure never arrives as nothing at all.
                     float faint = vis * 0.06f;
 
-                    float ink = Mathf.Max(Mathf.Max(outline, inner), Mathf.Max(thin, Mathf.Max(test, faint)));
+                    float ink = Mathf.Max(Mathf.Max(outline, inner), Mathf.Max(thin, Mathf.Max(hatch, faint)));
                     // The noise scales the ink between 0.75 and 1.25 of its value. The clamp at
                     // the end caps it at 1.
                     ink *= 0.75f + 0.5f * Mathf.PerlinNoise(X * 0.15f + seed, Y * 0.15f - seed);
