@@ -490,10 +490,9 @@ namespace Wanted
                 holder.AddComponent<BoardFace>();
             }
 
-            var baseZ = PostZ;
-            Box("wanted_collider_post_l", new Vector3(-PostX, PanelTop - 0.7f, baseZ),
+            Box("wanted_collider_post_l", new Vector3(-PostX, PanelTop - 0.7f, PostZ),
                 new Vector3(PostSink, PostHeight, PostSink));
-            Box("wanted_collider_post_r", new Vector3(PostX, PanelTop - 0.7f, baseZ),
+            Box("wanted_collider_post_r", new Vector3(PostX, PanelTop - 0.7f, PostZ),
                 new Vector3(PostSink, PostHeight, PostSink));
             Box("wanted_collider_panel", new Vector3(0f, (PanelBottom + PanelTop) / 2f, PanelFront + 0.025f),
                 new Vector3(2.26f, PanelTop - PanelBottom + 0.2f, 0.09f));

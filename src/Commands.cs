@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Wanted;
 
 internal static class Commands
@@ -98,7 +101,7 @@ internal static class Commands
     {
         try
         {
-            ((object)_registeredWith)?.GetType()
+            _registeredWith?.GetType()
                 .GetMethod("UnregisterAll", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
                 ?.Invoke(null, new object[] { Owner });
         }
@@ -126,8 +129,8 @@ internal static class Commands
             if (what == "spawns" && args.Length > 2)
             {
                 // The creature's entries in the world's spawn lists, with what each asks for.
-                var lines = new System.Collections.Generic.List<string>();
-                var lists = new System.Collections.Generic.List<SpawnSystemList>();
+                var lines = new List<string>();
+                var lists = new List<SpawnSystemList>();
                 // Only the spawn lists on the _ZoneCtrl prefab are searched, and prefab names are
                 // matched exactly, case included.
                 SpawnSystem system = ZNetScene.instance.GetPrefab("_ZoneCtrl")?.GetComponent<SpawnSystem>();
@@ -144,7 +147,7 @@ internal static class Commands
                     }
                 }
 
-                output(new System.Collections.Generic.Dictionary<string, object> { ["spawns"] = lines });
+                output(new Dictionary<string, object> { ["spawns"] = lines });
                 return null;
             }
 
@@ -169,9 +172,8 @@ internal static class Commands
 
                 // The nearest loaded board is chosen first and only then checked against 20 m, so
                 // a board further off is refused rather than passed over for another one.
-                NoticeBoard best = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Where(NoticeBoard.Loaded, b => b != null),
-                    b => UnityEngine.Vector3.Distance(b.transform.position, me.transform.position)));
+                NoticeBoard best = NoticeBoard.Loaded.Where(b => b != null)
+                    .OrderBy(b => UnityEngine.Vector3.Distance(b.transform.position, me.transform.position)).FirstOrDefault();
                 if (best == null || UnityEngine.Vector3.Distance(best.transform.position, me.transform.position) > 20f)
                 {
                     error("No Wanted board within 20 m.");
@@ -181,8 +183,8 @@ internal static class Commands
                 // The count falls back to 1 when it is missing or not a number, so "post clear"
                 // reads "clear" as the count's place and posts one.
                 int n = args.Length > 2 && int.TryParse(args[2], out int given) ? given : 1;
-                var posted = new System.Collections.Generic.List<Pin>();
-                var kinds = new System.Collections.Generic.List<Kind>();
+                var posted = new List<Pin>();
+                var kinds = new List<Kind>();
                 bool clear = false;
                 // Words after the count can come in any order; each is tried as clear, then as a
                 // Pin, then as a Kind, and anything else is ignored without an error.
@@ -204,7 +206,7 @@ internal static class Commands
                     }
                 }
 
-                output(new System.Collections.Generic.Dictionary<string, object>
+                output(new Dictionary<string, object>
                 {
                     ["posted"] = best.PostNow(n, posted, kinds, clear),
                 });
@@ -249,7 +251,7 @@ internal static class Commands
                 System.IO.File.WriteAllBytes(file,
                     ((UnityEngine.Texture2D)paper.mainTexture).EncodeToPNG());
                 System.IO.File.WriteAllBytes(iconFile, icon.texture.EncodeToPNG());
-                output(new System.Collections.Generic.Dictionary<string, object>
+                output(new Dictionary<string, object>
                 {
                     ["paper"] = file, ["icon"] = iconFile,
                     ["picture"] = Sketch.PictureInfo(sketch, ZNetScene.instance),
@@ -261,9 +263,9 @@ internal static class Commands
             {
                 // For each trophy notice, the creature that supplies it, its chance of dropping one,
                 // and what we pay per kill.
-                var lines = new System.Collections.Generic.List<string>();
-                var all = System.Linq.Enumerable.ToList(ContractData.AllEntries());
-                foreach (Entry e in System.Linq.Enumerable.Where(all, e => e.Kind == Kind.Trophy))
+                var lines = new List<string>();
+                var all = ContractData.AllEntries().ToList();
+                foreach (Entry e in all.Where(e => e.Kind == Kind.Trophy))
                 {
                     Entry src = Contracts.TrophySource(e.Prefab, all, out float p);
                     if (src == null)
@@ -284,28 +286,26 @@ internal static class Commands
                         + $"{expected * each * Contracts.Premium(Kind.Trophy):0}");
                 }
 
-                output(new System.Collections.Generic.Dictionary<string, object> { ["trophies"] = lines });
+                output(new Dictionary<string, object> { ["trophies"] = lines });
                 return null;
             }
 
             if (what == "gathers")
             {
                 // Each gathering entry with where the prefab appears in the world, and what that reads as.
-                var lines = new System.Collections.Generic.List<string>();
-                var all = System.Linq.Enumerable.ToList(ContractData.AllEntries());
-                System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Gathering.Source>> sources =
+                var lines = new List<string>();
+                var all = ContractData.AllEntries().ToList();
+                Dictionary<string, List<Gathering.Source>> sources =
                     Gathering.Sources();
-                foreach (Entry e in System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Where(all, e => e.Kind == Kind.Gather), e => e.Tier))
+                foreach (Entry e in all.Where(e => e.Kind == Kind.Gather).OrderBy(e => e.Tier))
                 {
                     string places = sources.TryGetValue(e.Prefab, out var list)
-                        ? string.Join(", ", System.Linq.Enumerable.Select(
-                            System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(list, s => s.Each), 3),
-                            s => $"{s.Prefab}[{s.Way}] {s.Each:0.##}"))
+                        ? string.Join(", ", list.OrderByDescending(s => s.Each).Take(3)
+                            .Select(s => $"{s.Prefab}[{s.Way}] {s.Each:0.##}"))
                         : "no source found";
                     // Entries that come from discovery and not the built-in list are tagged
                     // "(found)".
-                    bool builtin = System.Linq.Enumerable.Any(ContractData.Entries, b => b.Kind == Kind.Gather && b.Prefab == e.Prefab);
+                    bool builtin = ContractData.Entries.Any(b => b.Kind == Kind.Gather && b.Prefab == e.Prefab);
                     Gathering.Price(e, all, out int nowCount, out float nowValue);
                     string via = Gathering.Easiest(e, all, out float easy, out int most)
                         ? $"one takes {easy:0.#}, most x{most}" : "no way found";
@@ -313,7 +313,7 @@ internal static class Commands
                         + $"now x{nowCount} @{nowValue:0.#} = {nowCount * nowValue:0} | {places}");
                 }
 
-                output(new System.Collections.Generic.Dictionary<string, object> { ["gathers"] = lines });
+                output(new Dictionary<string, object> { ["gathers"] = lines });
                 return null;
             }
 
@@ -323,7 +323,7 @@ internal static class Commands
                 int samples = args.Length > 2 && int.TryParse(args[2], out int given) ? given : 10;
                 int stage = args.Length > 3 && int.TryParse(args[3], out int st) ? st : -1;
                 System.Random rng = new System.Random();
-                var lines = new System.Collections.Generic.List<string>();
+                var lines = new List<string>();
                 for (int i = 0; i < samples; i++)
                 {
                     Contract c = Contracts.Make(rng, stage);
@@ -333,7 +333,7 @@ internal static class Commands
                     }
                 }
 
-                output(new System.Collections.Generic.Dictionary<string, object> { ["sample"] = lines });
+                output(new Dictionary<string, object> { ["sample"] = lines });
                 return null;
             }
             if (what == "found")
@@ -341,19 +341,17 @@ internal static class Commands
                 // What discovery adds beyond the built-in lists: how many found, by tier, and the
                 // builtin-list size for contrast.
                 Discovery.Forget();
-                var all = System.Linq.Enumerable.ToList(ContractData.AllEntries());
-                output(new System.Collections.Generic.Dictionary<string, object>
+                var all = ContractData.AllEntries().ToList();
+                output(new Dictionary<string, object>
                 {
-                    ["found"] = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.ThenBy(
-                        System.Linq.Enumerable.OrderBy(Discovery.Found, e => e.Tier), e => e.Kind),
-                        e => $"{e.Kind} t{e.Tier} {e.Prefab} x{e.Count} @{e.Value} ({Contracts.DisplayName(e.Prefab)})")),
-                    ["foundRewards"] = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(Discovery.FoundPay,
-                        p => $"t{p.Tier} {p.Prefab} @{p.Value} ({Contracts.DisplayName(p.Prefab)})")),
-                    ["arrows"] = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                        System.Linq.Enumerable.OrderBy(Discovery.Ammo, a => a.Tier),
-                        a => $"t{a.Tier} {a.Prefab} @{a.Value} ({Contracts.DisplayName(a.Prefab)})")),
-                    ["valuables"] = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(Discovery.Valuables,
-                        v => $"{v.Prefab} @{v.Value} ({Contracts.DisplayName(v.Prefab)})")),
+                    ["found"] = Discovery.Found.OrderBy(e => e.Tier).ThenBy(e => e.Kind)
+                        .Select(e => $"{e.Kind} t{e.Tier} {e.Prefab} x{e.Count} @{e.Value} ({Contracts.DisplayName(e.Prefab)})").ToList(),
+                    ["foundRewards"] = Discovery.FoundPay
+                        .Select(p => $"t{p.Tier} {p.Prefab} @{p.Value} ({Contracts.DisplayName(p.Prefab)})").ToList(),
+                    ["arrows"] = Discovery.Ammo.OrderBy(a => a.Tier)
+                        .Select(a => $"t{a.Tier} {a.Prefab} @{a.Value} ({Contracts.DisplayName(a.Prefab)})").ToList(),
+                    ["valuables"] = Discovery.Valuables
+                        .Select(v => $"{v.Prefab} @{v.Value} ({Contracts.DisplayName(v.Prefab)})").ToList(),
                     ["creaturesSkipped"] = Discovery.Skipped(),
                     ["builtIn"] = ContractData.Entries.Count,
                     ["total"] = all.Count,
@@ -364,7 +362,7 @@ internal static class Commands
             {
                 // Which prefabs the contract lists ask for that this game doesn't have (so the
                 // reward would come out at the fallback).
-                output(new System.Collections.Generic.Dictionary<string, object>
+                output(new Dictionary<string, object>
                 {
                     ["unknown"] = Contracts.Unknown(), ["worldTier"] = Contracts.WorldTier(),
                 });
@@ -372,7 +370,7 @@ internal static class Commands
             }
             if (what != "boards")
             {
-                output(new System.Collections.Generic.Dictionary<string, object> { ["usage"] = Usage });
+                output(new Dictionary<string, object> { ["usage"] = Usage });
                 return null;
             }
 
@@ -385,7 +383,7 @@ internal static class Commands
 
             // The radius defaults to 30 m when missing or not a number.
             float radius = args.Length > 2 && float.TryParse(args[2], out float r) ? r : 30f;
-            output(new System.Collections.Generic.Dictionary<string, object>
+            output(new Dictionary<string, object>
             {
                 ["boards"] = Boards(player.transform.position, radius),
             });
@@ -398,9 +396,9 @@ internal static class Commands
         return null;
     }
 
-    private static System.Collections.Generic.List<object> Boards(UnityEngine.Vector3 from, float radius)
+    private static List<object> Boards(UnityEngine.Vector3 from, float radius)
     {
-        var result = new System.Collections.Generic.List<object>();
+        var result = new List<object>();
         // Boards are told apart by their ZDO prefab hash rather than by object name, so every
         // networked instance of the board prefab is found however it is named in the scene.
         int hash = Board.PrefabName.GetStableHashCode();
@@ -424,7 +422,7 @@ internal static class Commands
             UnityEngine.MeshRenderer paper = look != null
                 ? look.Find("notice_0/paper")?.GetComponent<UnityEngine.MeshRenderer>() : null;
             // Coordinates and yaw are rounded to three decimals to keep the output short.
-            result.Add(new System.Collections.Generic.Dictionary<string, object>
+            result.Add(new Dictionary<string, object>
             {
                 ["at"] = new[] { Round(board.position.x), Round(board.position.y), Round(board.position.z) },
                 ["yaw"] = Round(board.eulerAngles.y),
@@ -453,7 +451,7 @@ internal static class Commands
             return "no material";
         }
 
-        return new System.Collections.Generic.Dictionary<string, object>
+        return new Dictionary<string, object>
         {
             ["material"] = m.name,
             ["wobble"] = m.HasProperty("_ValueNoiseVertex") ? m.GetFloat("_ValueNoiseVertex") : -1f,

@@ -320,13 +320,12 @@ namespace Wanted
             // already holds entries.
             int asked = problems.Count;
             var requirements = new List<Piece.Requirement>();
-            foreach (var line in (text ?? "").Split(new[] { ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries))
+            foreach (var line in (text ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var bit = line.Trim();
                 if (bit.Length == 0) continue;
                 var parts = bit.Split(':').Select(p => p.Trim()).ToArray();
-                int amount;
-                if (parts.Length < 2 || parts.Length > 3 || !Whole(parts[1], out amount) || amount < 1)
+                if (parts.Length < 2 || parts.Length > 3 || !Whole(parts[1], out int amount) || amount < 1)
                 { problems.Add("\"" + bit + "\" isn't Name:amount"); continue; }
                 int perLevel = 0; bool recover = true;
                 if (parts.Length == 3)
@@ -351,7 +350,7 @@ namespace Wanted
         }
 
         private static bool Whole(string text, out int value) =>
-            int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value);
+            int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
 
         /// <summary>The same, written back out, for what the settings box says a cost now is.</summary>
         public static string Write(IEnumerable<Piece.Requirement> cost, bool forRecipe) =>
@@ -375,7 +374,7 @@ namespace Wanted
             // found stays true for empty or "none". A null station then means "no station", not a
             // failed lookup.
             found = true;
-            if (name.Length == 0 || name.Equals("none", System.StringComparison.OrdinalIgnoreCase)) return null;
+            if (name.Length == 0 || name.Equals("none", StringComparison.OrdinalIgnoreCase)) return null;
             var obj = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
             var s = obj != null ? obj.GetComponent<CraftingStation>() : null;
             found = s != null;
@@ -410,7 +409,7 @@ namespace Wanted
             if (piece == null) return false;
             // A building has no station level, so anything after a colon is ignored.
             var name = (text ?? "").Split(':')[0];
-            bool found; var s = FindStation(name, out found);
+            var s = FindStation(name, out bool found);
             if (!found) { log?.LogWarning(piece.name + ": no crafting station called \"" + text + "\", it keeps its station"); return false; }
             piece.m_craftingStation = s;
             return true;
@@ -420,7 +419,7 @@ namespace Wanted
         {
             if (recipe == null) return false;
             var bits = (text ?? "").Split(':');
-            bool found; var s = FindStation(bits[0], out found);
+            var s = FindStation(bits[0], out bool found);
             // Without a level part, the recipe needs station level 1.
             int level = 1;
             // A bad or below-1 level rejects the station change as well, so station and level

@@ -67,7 +67,7 @@ internal static class HandIn
                 var got = CountOf(inv, order.Target);
                 if (got < order.Count) { me.Message(MessageHud.MessageType.Center, Translations.T("wanted_short", order.Line(), got, order.Count)); continue; }
             }
-            var rewards = order.RewardItems().Select(r => (item: ZNetScene.instance.GetPrefab(r.Key) as GameObject, amount: r.Value)).Where(r => r.item != null && r.item.GetComponent<ItemDrop>() != null).ToList();
+            var rewards = order.RewardItems().Select(r => (item: ZNetScene.instance.GetPrefab(r.Key), amount: r.Value)).Where(r => r.item != null && r.item.GetComponent<ItemDrop>() != null).ToList();
             // Each reward needs one slot per full stack. For example, 120 items with a stack size
             // of 50 need 3 slots.
             var slots = rewards.Sum(r => Mathf.CeilToInt(r.amount / (float)Mathf.Max(1, r.item.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize)));

@@ -56,9 +56,8 @@ namespace Wanted
         /// <summary>How many kills have been counted against the notice - kept on the notice itself.</summary>
         public static int Progress(ItemDrop.ItemData notice)
         {
-            string value;
             // A missing or unparsable value counts as no kills.
-            return notice.m_customData.TryGetValue(KeyProgress, out value) && int.TryParse(value, out int n) ? n : 0;
+            return notice.m_customData.TryGetValue(KeyProgress, out string value) && int.TryParse(value, out int n) ? n : 0;
         }
 
         public static bool Done(ItemDrop.ItemData notice, Contract c)

@@ -17,15 +17,15 @@ namespace Wanted;
 public class Plugin : BaseUnityPlugin {
     public const string Guid = "melvorio.valheim.wanted", Name = "Wanted", Version = "1.0.2";
 
-    internal static BepInEx.Configuration.ConfigEntry<int> MaxNotices;
-    internal static BepInEx.Configuration.ConfigEntry<int> FirstDawnLeast, FirstDawnMost;
-    internal static BepInEx.Configuration.ConfigEntry<string> BoardCost, BoardStation, MoreChances;
-    internal static BepInEx.Configuration.ConfigEntry<float> BoardSpacing;
-    internal static BepInEx.Configuration.ConfigEntry<int> MaxCarried, RewardPercent;
-    internal static BepInEx.Configuration.ConfigEntry<float> NewestLandShare, IdolChance, UsefulChance, ValuableChance, RareChance, ArrowChance, KnifeChance;
+    internal static ConfigEntry<int> MaxNotices;
+    internal static ConfigEntry<int> FirstDawnLeast, FirstDawnMost;
+    internal static ConfigEntry<string> BoardCost, BoardStation, MoreChances;
+    internal static ConfigEntry<float> BoardSpacing;
+    internal static ConfigEntry<int> MaxCarried, RewardPercent;
+    internal static ConfigEntry<float> NewestLandShare, IdolChance, UsefulChance, ValuableChance, RareChance, ArrowChance, KnifeChance;
     // this client's own settings, never synced
-    internal static BepInEx.Configuration.ConfigEntry<bool> Illustrated;
-    internal static BepInEx.Configuration.ConfigEntry<Heading> NoticeHeading;
+    internal static ConfigEntry<bool> Illustrated;
+    internal static ConfigEntry<Heading> NoticeHeading;
     internal static ServerSettings Synced;
     private Harmony _harmony;
 

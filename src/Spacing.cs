@@ -99,7 +99,7 @@ namespace Wanted
                     GameObject? ghost = Ghost(__instance);
                     // Without a ghost there is nowhere to measure from, and the placement goes
                     // ahead.
-                    float? gap = ghost != null ? Spacing.TooClose(ghost.transform.position) : null;
+                    float? gap = ghost != null ? TooClose(ghost.transform.position) : null;
 
                     if (gap is null)
                         return true;
